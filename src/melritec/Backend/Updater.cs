@@ -217,7 +217,7 @@ namespace melritec
 
         private static string ResolveUnder(string rootFull, string rel)
         {
-            string full = Path.GetFullPath(Path.Combine(rootFull, rel));
+            string full = Path.GetFullPath(Path.Combine(rootFull, rel.Replace('\\', Path.DirectorySeparatorChar)));
             if (!full.StartsWith(rootFull, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Package entry '" + rel + "' lies outside the install directory.");
             return full;
