@@ -20,6 +20,11 @@ here, out, version, switch = sys.argv[1:5]
 www = os.path.join(out, "www")
 cfg = E.parse(os.path.join(here, "..", "src", "App.config"))
 setting = lambda key: cfg.find('.//add[@key="%s"]' % key).get("value")
+manifest_url = setting("ManifestUrl")
+# Bound before anything is published: once launcher.json is there, the server takes connections.
+where = urllib.parse.urlparse(manifest_url)
+handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=www)
+server = http.server.ThreadingHTTPServer((where.hostname, where.port), handler)
 
 def describe(path, url):
     data = open(path, "rb").read()
@@ -39,7 +44,6 @@ game = os.path.join(www, "game.zip")
 with zipfile.ZipFile(game, "w", zipfile.ZIP_DEFLATED) as z:
     for path, name in sorted(files, key=lambda f: f[1]):
         z.writestr(zipfile.ZipInfo(name, (1980, 1, 1, 0, 0, 0)), open(path, "rb").read(), zipfile.ZIP_DEFLATED)
-manifest_url = setting("ManifestUrl")
 m = describe(game, ("zipUrl", urllib.parse.urljoin(manifest_url, "game.zip")))
 m["version"] = m["sha256"][:12]
 publish("manifest.json", m)
@@ -53,8 +57,6 @@ m = describe(installer, ("installerUrl", urllib.parse.urljoin(setting("LauncherM
 m["version"] = ".".join(parts)
 publish("launcher.json", m)
 
-where = urllib.parse.urlparse(manifest_url)
-handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=www)
-print("Serving", www, "at", where.hostname, where.port, file=sys.stderr, flush=True)
-http.server.ThreadingHTTPServer((where.hostname, where.port), handler).serve_forever()
+print("Serving", www, "at", manifest_url, file=sys.stderr, flush=True)
+server.serve_forever()
 PY
