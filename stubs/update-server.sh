@@ -26,10 +26,10 @@ where = urllib.parse.urlparse(manifest_url)
 handler = functools.partial(http.server.SimpleHTTPRequestHandler, directory=www)
 server = http.server.ThreadingHTTPServer((where.hostname, where.port), handler)
 
-def describe(path, url):
+def describe(path, url_key, url):
     data = open(path, "rb").read()
-    return {"sha256": hashlib.sha256(data).hexdigest(), "size": len(data),
-            "releaseDate": datetime.date.fromtimestamp(os.path.getmtime(path)).isoformat(), url[0]: url[1]}
+    return {"sha256": hashlib.sha256(data).hexdigest(), "size": len(data), url_key: url,
+            "releaseDate": datetime.date.fromtimestamp(os.path.getmtime(path)).isoformat()}
 
 def publish(name, manifest):
     with open(os.path.join(www, name), "w") as f:
@@ -44,7 +44,7 @@ game = os.path.join(www, "game.zip")
 with zipfile.ZipFile(game, "w", zipfile.ZIP_DEFLATED) as z:
     for path, name in sorted(files, key=lambda f: f[1]):
         z.writestr(zipfile.ZipInfo(name, (1980, 1, 1, 0, 0, 0)), open(path, "rb").read(), zipfile.ZIP_DEFLATED)
-m = describe(game, ("zipUrl", urllib.parse.urljoin(manifest_url, "game.zip")))
+m = describe(game, "zipUrl", urllib.parse.urljoin(manifest_url, "game.zip"))
 m["version"] = m["sha256"][:12]
 publish("manifest.json", m)
 
@@ -53,7 +53,7 @@ shutil.copyfile(os.path.join(out, "StandIn.exe"), installer)
 parts = version.split(".")
 if switch == "--newer-launcher":
     parts[2] = str(int(parts[2]) + 1)
-m = describe(installer, ("installerUrl", urllib.parse.urljoin(setting("LauncherManifestUrl"), "ObvirexLauncherSetup.exe")))
+m = describe(installer, "installerUrl", urllib.parse.urljoin(setting("LauncherManifestUrl"), "ObvirexLauncherSetup.exe"))
 m["version"] = ".".join(parts)
 publish("launcher.json", m)
 
