@@ -37,8 +37,9 @@ def publish(name, manifest):
     print(name, json.dumps(manifest), file=sys.stderr)
 
 # Fixed entry times keep the zip, and so its sha256, the same while its files are.
-files = [(os.path.join(d, n), os.path.relpath(os.path.join(d, n), here + "/package").replace(os.sep, "/"))
-         for d, _, names in os.walk(os.path.join(here, "package")) for n in names]
+package = os.path.join(here, "package")
+files = [(os.path.join(d, n), os.path.relpath(os.path.join(d, n), package).replace(os.sep, "/"))
+         for d, _, names in os.walk(package) for n in names]
 files.append((os.path.join(out, "StandIn.exe"), "sciw.exe"))
 game = os.path.join(www, "game.zip")
 with zipfile.ZipFile(game, "w", zipfile.ZIP_DEFLATED) as z:

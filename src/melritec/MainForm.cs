@@ -11,7 +11,7 @@ namespace melritec
         private readonly Config _cfg;
         private readonly TextBox _log = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
         private readonly TextBox _whatsNew = new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Right, Width = 320 };
-        private readonly ProgressBar _progress = new ProgressBar { Dock = DockStyle.Bottom, Minimum = 0, Maximum = 100 };
+        private readonly ProgressBar _progress = new ProgressBar { Dock = DockStyle.Bottom };
         private readonly Label _installDir = new Label { Dock = DockStyle.Top, Height = 24, TextAlign = ContentAlignment.MiddleLeft };
         private readonly Button _folder = new Button { Text = "Install folder...", Width = 120 };
 
