@@ -48,15 +48,18 @@ namespace melritec.Tests
         }
 
         [Fact]
-        public void Fetch_WithNoServer_ReturnsNothingAndTheError()
+        public void Fetch_WithNoServerOrNoVerifiedSsl_ReturnsNothingAndTheError()
         {
             TestEnv.NewRoot();
-            TestEnv.WithSettings(() =>
+            CrossAppDomainDelegate fails = () =>
             {
                 string error;
                 Assert.Empty(new WhatsNewService(Config.Load()).Fetch(out error));
                 Assert.False(string.IsNullOrEmpty(error));
-            }, "WhatsNew.Port", "1");
+            };
+            TestEnv.WithSettings(fails, "WhatsNew.Port", "1");
+            // The scratch server has no trusted certificate, so SSL on must not fall back to plain text.
+            TestEnv.WithSettings(fails, "WhatsNew.UseSsl", "true");
         }
     }
 }

@@ -51,7 +51,7 @@ namespace melritec
                     Password = _cfg.WhatsNewPassword,
                     Database = _cfg.WhatsNewDatabase,
                     CharacterSet = "latin1",
-                    SslMode = _cfg.WhatsNewUseSsl ? MySqlSslMode.Preferred : MySqlSslMode.None,
+                    SslMode = _cfg.WhatsNewUseSsl ? MySqlSslMode.VerifyFull : MySqlSslMode.None,
                     AllowPublicKeyRetrieval = true,
                     ConnectionTimeout = 5,
                     DefaultCommandTimeout = 10,
