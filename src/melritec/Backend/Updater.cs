@@ -205,9 +205,9 @@ namespace melritec
 
                     string tmp = dest + ".tmp";
                     using (Stream inS = entry.Open())
-                    using (FileStream out2 = File.Create(tmp))
+                    using (FileStream outS = File.Create(tmp))
                     {
-                        inS.CopyTo(out2);
+                        inS.CopyTo(outS);
                     }
                     if (File.Exists(dest)) File.Delete(dest);
                     File.Move(tmp, dest);
