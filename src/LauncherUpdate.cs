@@ -20,7 +20,7 @@ public sealed class LauncherManifest
     /// <summary>Expected installer size in bytes. 0 = unknown (skip the size check).</summary>
     [DataMember(Name = "size")] public long Size { get; set; } = 0;
     [DataMember(Name = "releaseDate")] public string ReleaseDate { get; set; } = "";
-    [DataMember(Name = "notes")] public string notes { get; set; } = "";
+    [DataMember(Name = "notes")] public string Notes { get; set; } = "";
 }
 
 /// <summary>
