@@ -69,23 +69,23 @@ namespace melritec
             var cfg = new Config
             {
                 LauncherDir = launcherDir,
-                ManifestUrl = R("ManifestUrl", ""),
-                ManifestSigUrl = R("ManifestSigUrl", ""),
-                LauncherManifestUrl = R("LauncherManifestUrl", ""),
-                ClientExe = R("ClientExe", "sciw.exe"),
-                ToolsDir = R("ToolsDir", "tools"),
-                LocalManifestDir = R("LocalManifestDir", "manifests"),
-                Verbose = R("Verbose", "false").Equals("true", StringComparison.OrdinalIgnoreCase),
+                ManifestUrl = AppSetting("ManifestUrl", ""),
+                ManifestSigUrl = AppSetting("ManifestSigUrl", ""),
+                LauncherManifestUrl = AppSetting("LauncherManifestUrl", ""),
+                ClientExe = AppSetting("ClientExe", "sciw.exe"),
+                ToolsDir = AppSetting("ToolsDir", "tools"),
+                LocalManifestDir = AppSetting("LocalManifestDir", "manifests"),
+                Verbose = AppSetting("Verbose", "false").Equals("true", StringComparison.OrdinalIgnoreCase),
 
-                WhatsNewEnabled = R("WhatsNew.Enabled", "true").Equals("true", StringComparison.OrdinalIgnoreCase),
-                WhatsNewHost = R("WhatsNew.Host", "localhost"),
-                WhatsNewPort = int.TryParse(R("WhatsNew.Port", "3306"), out var port) ? port : 3306,
-                WhatsNewUser = R("WhatsNew.User", ""),
-                WhatsNewPassword = R("WhatsNew.Password", ""),
-                WhatsNewDatabase = R("WhatsNew.Database", ""),
-                WhatsNewServerID = int.TryParse(R("WhatsNew.ServerID", "0"), out var sid) ? sid : 0,
-                WhatsNewLimit = int.TryParse(R("WhatsNew.Limit", "20"), out var lim) ? lim : 20,
-                WhatsNewUseSsl = R("WhatsNew.UseSsl", "false").Equals("true", StringComparison.OrdinalIgnoreCase)
+                WhatsNewEnabled = AppSetting("WhatsNew.Enabled", "true").Equals("true", StringComparison.OrdinalIgnoreCase),
+                WhatsNewHost = AppSetting("WhatsNew.Host", "localhost"),
+                WhatsNewPort = int.TryParse(AppSetting("WhatsNew.Port", "3306"), out var port) ? port : 3306,
+                WhatsNewUser = AppSetting("WhatsNew.User", ""),
+                WhatsNewPassword = AppSetting("WhatsNew.Password", ""),
+                WhatsNewDatabase = AppSetting("WhatsNew.Database", ""),
+                WhatsNewServerID = int.TryParse(AppSetting("WhatsNew.ServerID", "0"), out var sid) ? sid : 0,
+                WhatsNewLimit = int.TryParse(AppSetting("WhatsNew.Limit", "20"), out var lim) ? lim : 20,
+                WhatsNewUseSsl = AppSetting("WhatsNew.UseSsl", "false").Equals("true", StringComparison.OrdinalIgnoreCase)
             };
 
             var appData = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
@@ -93,14 +93,14 @@ namespace melritec
             cfg.UserSettingsPath = Path.Combine(persistedRoot, "settings.json");
 
             var userSettings = LoadUserSettings(cfg.UserSettingsPath);
-            var configuredDir = R("InstallDir", "");
+            var configuredDir = AppSetting("InstallDir", "");
             var chosenDir = !string.IsNullOrWhiteSpace(userSettings.InstallDir)
                 ? userSettings.InstallDir
                 : (!string.IsNullOrWhiteSpace(configuredDir) ? Environment.ExpandEnvironmentVariables(configuredDir) : DefaultInstallDir);
 
             cfg.InstallDir = Path.GetFullPath(chosenDir);
-            cfg.StagingDir = Path.Combine(cfg.InstallDir, R("StagingDir", "_staging"));
-            cfg.BackupDir = Path.Combine(cfg.InstallDir, R("BackupDir", "_backup"));
+            cfg.StagingDir = Path.Combine(cfg.InstallDir, AppSetting("StagingDir", "_staging"));
+            cfg.BackupDir = Path.Combine(cfg.InstallDir, AppSetting("BackupDir", "_backup"));
 
             Directory.CreateDirectory(cfg.InstallDir);
             Directory.CreateDirectory(Path.Combine(cfg.InstallDir, cfg.ToolsDir));
@@ -166,9 +166,9 @@ namespace melritec
                 serializer.WriteObject(fs, settings);
         }
 
-        internal static string R(string k, string d = "")
+        internal static string AppSetting(string key, string defaultValue = "")
         {
-            return ConfigurationManager.AppSettings[k] ?? d;
+            return ConfigurationManager.AppSettings[key] ?? defaultValue;
         }
     }
 }
