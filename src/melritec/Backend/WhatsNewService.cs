@@ -27,7 +27,7 @@ namespace melritec
         public WhatsNewService(Config cfg, Action<string> logger)
         {
             _cfg = cfg;
-            _log = logger ?? new Action<string>(_ => { });
+            _log = logger ?? (_ => { });
         }
 
         /// <summary>Fetches the latest entries; returns an empty list on any failure (error set).</summary>
